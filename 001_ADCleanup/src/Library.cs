@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.DirectoryServices;
+using System.Globalization;
 using System.Text;
 
 namespace ADCleanup
@@ -117,7 +118,7 @@ namespace ADCleanup
 								Int32 userAccountControl = Int32.MinValue;
 								if (searchResult.Properties.Contains("userAccountControl"))
 								{
-									userAccountControl = (Int32)searchResult.Properties["userAccountControl"][0];
+									userAccountControl = Convert.ToInt32(searchResult.Properties["userAccountControl"][0]);
 								}
 								
 								// Get Metadata
@@ -226,16 +227,16 @@ namespace ADCleanup
 
 											// User Privileged
 											DirectoryEntry privilegedUser = this.PrivilegedUser(domain, userEntry, this.userPrivilegedPrefix, this.userPrivilegedSuffix);
+											// Read Properties, while the privileged user still exists
+											String privilegedUserDN = "";
+											if (privilegedUser != null && !String.IsNullOrEmpty(privilegedUser.Properties["distinguishedName"][0].ToString()))
+											{
+												privilegedUserDN = privilegedUser.Properties["distinguishedName"][0].ToString();
+											}
 											if (this.userPrivilegedCleanup &&
 												privilegedUser != null &&
 												this.DeleteObject(privilegedUser))
 											{
-												// Read Properties
-												String privilegedUserDN = "";
-												if (!String.IsNullOrEmpty(privilegedUser.Properties["distinguishedName"][0].ToString()))
-												{
-													privilegedUserDN = privilegedUser.Properties["distinguishedName"][0].ToString();
-												}
 												// Show Message
 												this.ShowMessage("Deleted user '" + privilegedUserDN + "'");
 											}
@@ -438,7 +439,9 @@ namespace ADCleanup
 					samAccountName = User.Properties["samAccountName"][0].ToString();
 				}
 				
-				using (DirectorySearcher searcher = new DirectorySearcher())
+				// The searcher is not disposed: under Mono that closes the connection of the entry that
+				// it returns.
+				DirectorySearcher searcher = new DirectorySearcher();
 				{
 					searcher.SearchRoot = Domain;
 					searcher.PageSize = 1000;
@@ -522,7 +525,7 @@ namespace ADCleanup
 						{
 							// The value counts 100-nanosecond ticks from 1601-01-01, which is the
 							// same unit as .NET DateTime ticks.
-							accountExpires = new DateTime(1601, 1, 1).AddTicks((Int64)User.Properties["accountExpires"][0]);
+							accountExpires = new DateTime(1601, 1, 1).AddTicks(Convert.ToInt64(User.Properties["accountExpires"][0]));
 							if (accountExpires < DateTime.Now)
 							{
 								return true;
@@ -551,19 +554,19 @@ namespace ADCleanup
 				DateTime lastLogonTimestamp = DateTime.MinValue;
 				if (UserOrComputer.Properties.Contains("lastLogonTimestamp"))
 				{
-					lastLogonTimestamp = DateTime.FromFileTime((Int64)UserOrComputer.Properties["lastLogonTimestamp"][0]);
+					lastLogonTimestamp = DateTime.FromFileTime(Convert.ToInt64(UserOrComputer.Properties["lastLogonTimestamp"][0]));
 				}
 
 				DateTime lastLogon = DateTime.MinValue;
 				if (UserOrComputer.Properties.Contains("lastLogon"))
 				{
-					lastLogon = DateTime.FromFileTime((Int64)UserOrComputer.Properties["lastLogon"][0]);
+					lastLogon = DateTime.FromFileTime(Convert.ToInt64(UserOrComputer.Properties["lastLogon"][0]));
 				}
 				
 				DateTime pwdLastSet = DateTime.MinValue;
 				if (UserOrComputer.Properties.Contains("pwdLastSet"))
 				{
-					pwdLastSet = DateTime.FromFileTime((Int64)UserOrComputer.Properties["pwdLastSet"][0]);
+					pwdLastSet = DateTime.FromFileTime(Convert.ToInt64(UserOrComputer.Properties["pwdLastSet"][0]));
 				}
 				
 				DateTime whenCreated = DateTime.MinValue;
@@ -573,7 +576,12 @@ namespace ADCleanup
 					// count.
 					try
 					{
-						whenCreated = DateTime.Parse(UserOrComputer.Properties["whenCreated"][0].ToString());
+						// The directory may give it as generalized time, in UTC.
+						String created = UserOrComputer.Properties["whenCreated"][0].ToString();
+						if (!DateTime.TryParseExact(created, "yyyyMMddHHmmss.0Z", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out whenCreated))
+						{
+							whenCreated = DateTime.Parse(created);
+						}
 					} catch {
 						// Skip
 					}
@@ -610,10 +618,10 @@ namespace ADCleanup
 			try
 			{
 				String objectCategory = UserOrComputer.Properties["objectCategory"].Value.ToString();
-				Int32 userAccountControl = (Int32)UserOrComputer.Properties["userAccountControl"].Value;
+				Int32 userAccountControl = Convert.ToInt32(UserOrComputer.Properties["userAccountControl"].Value);
 
 				// Keep the other flags, add the Disabled Flag
-				UserOrComputer.Properties["userAccountControl"].Value = userAccountControl | (Int32)Library.ADS_UF_ACCOUNTDISABLE;
+				UserOrComputer.Properties["userAccountControl"].Value = (userAccountControl | (Int32)Library.ADS_UF_ACCOUNTDISABLE).ToString();
 				UserOrComputer.CommitChanges();
 				
 				return true;
