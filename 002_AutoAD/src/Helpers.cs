@@ -191,7 +191,7 @@ namespace AutoAD
         }
 
         /// <summary>
-        /// Gets the users, returns a list<username, site> 
+        /// Gets the users, returns a list<username, login IP> 
         /// </summary>
         /// <param name="Computers"></param>
         /// <returns></returns>
@@ -199,7 +199,7 @@ namespace AutoAD
         {
             // list of last logins to keep track of what the most recent is
             Dictionary<string, DateTime> Users_LastSeen_ = new Dictionary<string,DateTime>();
-            // list of users and sites they should be in
+            // list of users and the IP of their latest login
             Dictionary<string, string> Users_ = new Dictionary<string,string>();
             // loop all the computers
             foreach (KeyValuePair<string,string> c in Computers)
@@ -249,8 +249,8 @@ namespace AutoAD
                             if (lastlogin > Users_LastSeen_[username])
                             {
                                 Users_LastSeen_[username] = lastlogin;
-                                // The value is the login IP. The caller looks it up directly in
-                                // the site-to-location map.
+                                // The value is the login IP. The caller looks up the site whose
+                                // subnet holds it.
                                 Users_[username] = loginIP;
                             }
                         }
@@ -266,7 +266,7 @@ namespace AutoAD
                     // attempt to parse next value
                 }
             }
-            // return a <username, site> list
+            // return a <username, login IP> list
             return Users_;
         }
     }

@@ -348,8 +348,17 @@ namespace AutoAD
                         LogAndDisplayActionResult("Users", "Moving");
                         foreach (KeyValuePair<string,string> u in Users_Sites)
                         {
+                            // find the site whose subnet holds the login IP
+                            string site = "";
+                            foreach (KeyValuePair<string, string> subnetSite in subnetSiteList)
+                            {
+                                if (site == "" && ITtelligence.Networks.IsIPAddressInSubnet(u.Value, subnetSite.Key.Split('/')[0], subnetSite.Key.Split('/')[1]))
+                                {
+                                    site = subnetSite.Value;
+                                }
+                            }
                             // check the location
-                            if (Sites_Locations.ContainsKey(u.Value))
+                            if (Sites_Locations.ContainsKey(site))
                             {
                                 // move the user
                                 if (changesMade < maxChanges)
@@ -363,7 +372,7 @@ namespace AutoAD
                                     {
                                         // The target is the user location that the first map line
                                         // gave for this site.
-                                        executed = ITtelligence.ActiveDirectory.MoveUser(domainInfo, forReal, u.Key, Sites_Locations[u.Value], out message, out verboseTemp);
+                                        executed = ITtelligence.ActiveDirectory.MoveUser(domainInfo, forReal, u.Key, Sites_Locations[site], out message, out verboseTemp);
                                         if (executed)
                                         {
                                             changesMade++;
@@ -372,7 +381,7 @@ namespace AutoAD
                                     else
                                     {
                                         executed = false;
-                                        message = "User " + u.Key + " was not moved. Not allowed\t" + userdn + "\t" + Sites_Locations[u.Value];
+                                        message = "User " + u.Key + " was not moved. Not allowed\t" + userdn + "\t" + Sites_Locations[site];
                                         verboseTemp = 0;
                                     }
                                 }
