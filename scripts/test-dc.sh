@@ -31,7 +31,9 @@ start)
     ;;
 stop)
     if [ -f "$dir/samba.pid" ]; then
-        kill "$(cat "$dir/samba.pid")" 2> /dev/null || true
+        pid=$(cat "$dir/samba.pid")
+        kill "$pid" 2> /dev/null || true
+        while kill -0 "$pid" 2> /dev/null; do sleep 0.2; done
         rm -f "$dir/samba.pid"
     fi
     ;;
