@@ -10,6 +10,8 @@ namespace ITtelligence
     /// The directory calls of AutoAD. A call that changes something returns true when it made the change, or,
     /// with forReal off, when it would have made it and changed nothing; its message says which, at verbose
     /// level 0. Nothing to do is false at level 1, and a failure is false at level 0 with the reason.
+    /// The searchers are not disposed: under Mono, closing an LDAP connection races its reader thread and can
+    /// throw. Their finalizers close them, and the programs' App.config keeps such a throw from ending them.
     /// </summary>
     public class ActiveDirectory
     {
@@ -66,16 +68,14 @@ namespace ITtelligence
         public static Dictionary<string, string> GetComputers(DomainInfo domainInfo, bool includeServers)
         {
             Dictionary<string, string> computers = new Dictionary<string, string>();
-            using (DirectorySearcher searcher = new DirectorySearcher(Entry(domainInfo, domainInfo.DN), "(objectCategory=computer)"))
+            DirectorySearcher searcher = new DirectorySearcher(Entry(domainInfo, domainInfo.DN), "(objectCategory=computer)");
+            searcher.PageSize = 1000;
+            foreach (SearchResult computer in searcher.FindAll())
             {
-                searcher.PageSize = 1000;
-                foreach (SearchResult computer in searcher.FindAll())
+                if (includeServers || !Value(computer, "operatingSystem").ToLower().Contains("server"))
                 {
-                    if (includeServers || !Value(computer, "operatingSystem").ToLower().Contains("server"))
-                    {
-                        string dn = Value(computer, "distinguishedName");
-                        computers[Value(computer, "cn")] = Value(computer, "dNSHostName") + "|" + Parent(dn) + "|" + dn + "|" + Value(computer, "description");
-                    }
+                    string dn = Value(computer, "distinguishedName");
+                    computers[Value(computer, "cn")] = Value(computer, "dNSHostName") + "|" + Parent(dn) + "|" + dn + "|" + Value(computer, "description");
                 }
             }
             return computers;
@@ -167,19 +167,13 @@ namespace ITtelligence
 
         private static bool Exists(DomainInfo domainInfo, string baseDN, string dn)
         {
-            using (DirectorySearcher searcher = new DirectorySearcher(Entry(domainInfo, baseDN), "(distinguishedName=" + dn + ")"))
-            {
-                return searcher.FindOne() != null;
-            }
+            return new DirectorySearcher(Entry(domainInfo, baseDN), "(distinguishedName=" + dn + ")").FindOne() != null;
         }
 
         private static string FindDn(DomainInfo domainInfo, string filter)
         {
-            using (DirectorySearcher searcher = new DirectorySearcher(Entry(domainInfo, domainInfo.DN), filter))
-            {
-                SearchResult result = searcher.FindOne();
-                return result == null ? "" : Value(result, "distinguishedName");
-            }
+            SearchResult result = new DirectorySearcher(Entry(domainInfo, domainInfo.DN), filter).FindOne();
+            return result == null ? "" : Value(result, "distinguishedName");
         }
 
         private static DirectoryEntry Entry(DomainInfo domainInfo, string dn)
