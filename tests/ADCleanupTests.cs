@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using ADCleanup;
 using Xunit;
 
 /// <summary>
-/// Library driven as 003 Program.cs drives it, on users and computers in an OU of the test's own. An object
-/// made by a test is created today, so its age is 0 days: a dormant age of 0 makes it dormant.
+/// ADCleanup.exe run as its users run it, on users and computers in an OU of the test's own. An object made
+/// by a test is created today, so its age is 0 days: a dormant age of 0 makes it dormant.
 /// </summary>
 public class ADCleanupTests : IDisposable
 {
@@ -39,45 +37,33 @@ public class ADCleanupTests : IDisposable
         return "|Disabled on " + DateTime.Now.AddDays(-30).ToShortDateString() + ". Will be deleted on " + DateTime.Now.AddDays(deleteInDays).ToShortDateString();
     }
 
-    /// <summary>Library with the settings of 003_ADCleanup/App.config, everything dormant, and room for changes</summary>
-    static Library NewLibrary()
+    /// <summary>The settings of 003_ADCleanup/App.config, with everything dormant and room for changes</summary>
+    readonly Dictionary<string, string> settings = new Dictionary<string, string>
     {
-        List<string> excluded = new List<string> { "CN=Users," + TestDC.Domain, "OU=Domain Controllers," + TestDC.Domain };
-        return new Library
-        {
-            domainFQDN = "localhost/" + TestDC.Domain, domainUserName = "CORP\\Administrator", domainPassword = TestDC.Password, verbose = true,
-            userCleanup = true, userExcludedDNs = excluded, userExcludePasswordNeverExpire = true, userDormantAge = 0, userDeleteAfter = 30,
-            userDisableLimit = 10, userDeleteLimit = 10, userDisabledOU = "LDAP://localhost/" + DisabledOU,
-            userPrivilegedPrefix = "adm-", userPrivilegedSuffix = "",
-            computerCleanup = true, computerExcludedDNs = excluded, computerExcludeServers = true, computerDormantAge = 0, computerDeleteAfter = 30,
-            computerDisableLimit = 10, computerDeleteLimit = 10, computerDisabledOU = "LDAP://localhost/" + DisabledOU
-        };
-    }
+        { "domainFQDN", "localhost/" + TestDC.Domain }, { "domainUserName", "CORP\\Administrator" },
+        { "domainPassword", new Encryption641().Encrypt(TestDC.Password, "PLACEHOLDER_ENCRYPTION_KEY") }, { "verbose", "true" },
+        { "userCleanup", "true" }, { "userExcludedDNs", "CN=Users," + TestDC.Domain + ";OU=Domain Controllers," + TestDC.Domain },
+        { "userDormantAge", "0" }, { "userDisableLimit", "10" }, { "userDeleteLimit", "10" }, { "userDisabledOU", "LDAP://localhost/" + DisabledOU },
+        { "userPrivilegedPrefix", "adm-" },
+        { "computerCleanup", "true" }, { "computerExcludedDNs", "OU=Domain Controllers," + TestDC.Domain },
+        { "computerDormantAge", "0" }, { "computerDisableLimit", "10" }, { "computerDeleteLimit", "10" }, { "computerDisabledOU", "LDAP://localhost/" + DisabledOU }
+    };
 
-    static string Execute(Library library)
+    /// <summary>Runs ADCleanup.exe, whose Program hands its settings to Library and runs it</summary>
+    string Execute()
     {
-        StringWriter output = new StringWriter();
-        TextWriter console = Console.Out;
-        Console.SetOut(output);
-        try
-        {
-            library.Execute();
-        }
-        finally
-        {
-            Console.SetOut(console);
-        }
-        return output.ToString();
+        string output = TestDC.RunProgram("ADCleanup.exe", settings);
+        Assert.Matches("^ADCleanup\t.*\tStart\n(.*\n)*ADCleanup\t.*\tEnd\n$", output);
+        return output;
     }
 
     [Fact]
     public void DormantUserIsDisabledStampedAndMovedWithItsPrivilegedAccount()
     {
-        // the privileged account never expires its password, so only its user's cleanup disables it
+        // the privileged account's password never expires, so only its user's cleanup disables it
         TestDC.Ldif(User("jdoe", "userAccountControl: 544\ndescription: Jane Doe\nlastLogonTimestamp: 130000000000000000") + User("adm-jdoe", "userAccountControl: 66080"));
-        Library library = NewLibrary();
-        library.userPrivilegedCleanup = true;
-        string output = Execute(library);
+        settings["userPrivilegedCleanup"] = "true";
+        string output = Execute();
 
         string stamp = "|Disabled on " + DateTime.Now.ToShortDateString() + ". Will be deleted on " + DateTime.Now.AddDays(30).ToShortDateString();
         Assert.Equal("Jane Doe" + stamp, TestDC.Value("jdoe", "description"));
@@ -94,9 +80,8 @@ public class ADCleanupTests : IDisposable
     public void UserPastItsDeleteOnIsDeletedWithItsPrivilegedAccount()
     {
         TestDC.Ldif(User("jdoe", "userAccountControl: 546\ndescription: x" + Stamp(-1)) + User("adm-jdoe", "userAccountControl: 66080"));
-        Library library = NewLibrary();
-        library.userPrivilegedCleanup = true;
-        string output = Execute(library);
+        settings["userPrivilegedCleanup"] = "true";
+        string output = Execute();
 
         Assert.Null(TestDC.Value("jdoe", "cn"));
         Assert.Null(TestDC.Value("adm-jdoe", "cn"));
@@ -107,7 +92,7 @@ public class ADCleanupTests : IDisposable
     public void DormantComputerIsDisabledStampedAndMoved()
     {
         TestDC.Ldif(Computer("PC1", "operatingSystem: Windows 10 Enterprise"));
-        Execute(NewLibrary());
+        Execute();
 
         Assert.True(TestDC.Disabled("PC1"));
         Assert.StartsWith("|Disabled on " + DateTime.Now.ToShortDateString(), TestDC.Value("PC1", "description"));
@@ -118,7 +103,7 @@ public class ADCleanupTests : IDisposable
     public void ComputerPastItsDeleteOnIsDeleted()
     {
         TestDC.Ldif(Computer("PC1", "operatingSystem: Windows 10 Enterprise\ndescription: x" + Stamp(-1)));
-        string output = Execute(NewLibrary());
+        string output = Execute();
 
         Assert.Null(TestDC.Value("PC1", "cn"));
         Assert.Contains("Deleted computer 'CN=PC1," + OU + "'", output);
@@ -128,9 +113,8 @@ public class ADCleanupTests : IDisposable
     public void AgeCountsFromTheNewestDateSoAnOldLogonOfANewUserIsNotDormant()
     {
         TestDC.Ldif(User("jdoe", "userAccountControl: 544\nlastLogonTimestamp: 130000000000000000"));
-        Library library = NewLibrary();
-        library.userDormantAge = 90;
-        Execute(library);
+        settings["userDormantAge"] = "90";
+        Execute();
 
         Assert.False(TestDC.Disabled("jdoe"));
     }
@@ -139,13 +123,12 @@ public class ADCleanupTests : IDisposable
     public void ExpiredUserIsDisabledOnlyWithUserDisableExpired()
     {
         TestDC.Ldif(User("jdoe", "userAccountControl: 544\naccountExpires: " + DateTime.Now.AddDays(-1).ToFileTime()));
-        Library library = NewLibrary();
-        library.userDormantAge = 90;
-        Execute(library);
+        settings["userDormantAge"] = "90";
+        Execute();
         Assert.False(TestDC.Disabled("jdoe"));
 
-        library.userDisableExpired = true;
-        Execute(library);
+        settings["userDisableExpired"] = "true";
+        Execute();
         Assert.True(TestDC.Disabled("jdoe"));
     }
 
@@ -153,12 +136,11 @@ public class ADCleanupTests : IDisposable
     public void PasswordNeverExpiresUserIsExcludedOnlyWithItsSetting()
     {
         TestDC.Ldif(User("jdoe", "userAccountControl: 66080"));
-        Library library = NewLibrary();
-        Execute(library);
+        Execute();
         Assert.False(TestDC.Disabled("jdoe"));
 
-        library.userExcludePasswordNeverExpire = false;
-        Execute(library);
+        settings["userExcludePasswordNeverExpire"] = "false";
+        Execute();
         Assert.True(TestDC.Disabled("jdoe"));
     }
 
@@ -167,10 +149,8 @@ public class ADCleanupTests : IDisposable
     {
         TestDC.Ldif("dn: OU=Keep," + OU + "\nobjectClass: organizationalUnit\n\n" + User("kept", ou: "OU=Keep," + OU) + User("member") +
             "dn: CN=Keepers," + OU + "\nobjectClass: group\nmember: CN=member," + OU + "\n");
-        Library library = NewLibrary();
-        library.userExcludedDNs.Add("ou=keep," + OU);
-        library.userExcludedDNs.Add("CN=Keepers," + OU);
-        Execute(library);
+        settings["userExcludedDNs"] += ";ou=keep," + OU + ";CN=Keepers," + OU;
+        Execute();
 
         Assert.False(TestDC.Disabled("kept"));
         Assert.False(TestDC.Disabled("member"));
@@ -180,9 +160,8 @@ public class ADCleanupTests : IDisposable
     public void DisableLimitLeavesTheNextUserAndSaysSo()
     {
         TestDC.Ldif(User("first") + User("second"));
-        Library library = NewLibrary();
-        library.userDisableLimit = 1;
-        string output = Execute(library);
+        settings["userDisableLimit"] = "1";
+        string output = Execute();
 
         Assert.NotEqual(TestDC.Disabled("first"), TestDC.Disabled("second"));
         Assert.Contains("[NOT REAL] Disabled user", output);
@@ -192,7 +171,7 @@ public class ADCleanupTests : IDisposable
     public void StampedUserBeforeItsDeleteOnIsLeftAlone()
     {
         TestDC.Ldif(User("jdoe", "userAccountControl: 544\ndescription: x" + Stamp(1)));
-        Execute(NewLibrary());
+        Execute();
 
         Assert.False(TestDC.Disabled("jdoe"));
         Assert.Equal("x" + Stamp(1), TestDC.Value("jdoe", "description"));
@@ -202,27 +181,9 @@ public class ADCleanupTests : IDisposable
     public void ServersAndComputersWithNoOperatingSystemAreExcludedWithComputerExcludeServers()
     {
         TestDC.Ldif(Computer("SRV1", "operatingSystem: Windows Server 2022") + Computer("NOOS", ""));
-        Execute(NewLibrary());
+        Execute();
 
         Assert.False(TestDC.Disabled("SRV1"));
         Assert.False(TestDC.Disabled("NOOS"));
-    }
-
-    [Fact]
-    public void ProgramReadsItsAppConfigAndDecryptsThePassword()
-    {
-        TestDC.Ldif(User("jdoe"));
-        Dictionary<string, string> settings = new Dictionary<string, string>
-        {
-            { "domainFQDN", "localhost/" + TestDC.Domain }, { "domainUserName", "CORP\\Administrator" },
-            { "domainPassword", new Encryption641().Encrypt(TestDC.Password, "PLACEHOLDER_ENCRYPTION_KEY") },
-            { "userCleanup", "true" }, { "userExcludedDNs", "CN=Users," + TestDC.Domain + ";OU=Domain Controllers," + TestDC.Domain },
-            { "userDormantAge", "0" }, { "userDisableLimit", "1" }, { "userDisabledOU", "LDAP://localhost/" + DisabledOU }
-        };
-        string folder;
-        string output = TestDC.RunProgram("ADCleanup.exe", settings, out folder);
-
-        Assert.Matches("Start\n.*Disabled user 'CN=jdoe," + OU + "'\n.*Moved user .*\n.*End\n$", output);
-        Assert.True(TestDC.Disabled("jdoe"));
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.DirectoryServices;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -11,12 +10,13 @@ using Xunit;
 
 /// <summary>
 /// The test domain controller that scripts/test-dc.sh starts. Tests make their objects with LDIF through
-/// ldapmodify, in an OU of their own, and remove that OU after.
+/// ldapmodify, in an OU of their own, read them with ldapsearch, and remove that OU after.
 /// </summary>
 static class TestDC
 {
     public const string Password = "Passw0rd.Test1";
     public const string Domain = "DC=corp,DC=example";
+    public static readonly string ProgramFolder = Path.Combine(Path.GetTempPath(), "ADCleanup-AutoAD-tests");
     const string Bind = "-x -H ldap://127.0.0.1 -D Administrator@corp.example -w " + Password;
 
     /// <summary>Adds the records of an LDIF text; a record with a changetype changes an object</summary>
@@ -33,35 +33,40 @@ static class TestDC
         Run("ldapdelete", "-r " + Bind + " \"" + dn + "\"", "", out output);
     }
 
-    /// <summary>Gets an attribute of the object with this cn, "" when it has none, null when there is no such object</summary>
-    public static string Value(string cn, string attribute, string baseDN = Domain)
+    /// <summary>Gets an attribute of the object with this name, "" when it has none, null when there is no such object</summary>
+    public static string Value(string name, string attribute, string baseDN = Domain)
     {
-        DirectoryEntry root = new DirectoryEntry("LDAP://localhost/" + baseDN, "CORP\\Administrator", Password);
-        SearchResult result = new DirectorySearcher(root, "(cn=" + cn + ")").FindOne();
-        return result == null ? null : result.Properties.Contains(attribute) ? result.Properties[attribute][0].ToString() : "";
+        string output;
+        Run("ldapsearch", "-LLL -o ldif-wrap=no " + Bind + " -b \"" + baseDN + "\" \"(name=" + name + ")\" " + attribute, "", out output);
+        string line = output.Split('\n').FirstOrDefault(l => l.StartsWith(attribute + ": ", StringComparison.OrdinalIgnoreCase));
+        return !output.StartsWith("dn: ") ? null : line == null ? "" : line.Substring(attribute.Length + 2);
     }
 
-    public static bool Disabled(string cn)
+    public static bool Disabled(string name)
     {
-        return (Convert.ToInt32(Value(cn, "userAccountControl")) & 2) != 0;
+        return (Convert.ToInt32(Value(name, "userAccountControl")) & 2) != 0;
     }
 
     /// <summary>
     /// Runs a built program as its users do: from a folder of its own, with an App.config of these settings,
     /// and a key on its standard input
     /// </summary>
-    public static string RunProgram(string exe, Dictionary<string, string> settings, out string folder)
+    public static string RunProgram(string exe, Dictionary<string, string> settings)
     {
-        folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-        Directory.CreateDirectory(folder);
+        if (Directory.Exists(ProgramFolder))
+        {
+            Directory.Delete(ProgramFolder, true);
+        }
+        Directory.CreateDirectory(ProgramFolder);
         foreach (string file in new[] { exe, "ITtelligence.dll" })
         {
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(folder, file));
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(ProgramFolder, file));
         }
-        File.WriteAllText(Path.Combine(folder, exe + ".config"), "<configuration><appSettings>" + string.Concat(settings.Select(s =>
-            "<add key=\"" + s.Key + "\" value=\"" + System.Security.SecurityElement.Escape(s.Value) + "\" />")) + "</appSettings></configuration>");
+        File.WriteAllText(Path.Combine(ProgramFolder, exe + ".config"), "<configuration><appSettings>" + string.Concat(settings.Select(s =>
+            "<add key=\"" + s.Key + "\" value=\"" + System.Security.SecurityElement.Escape(s.Value) + "\" />")) +
+            "</appSettings><runtime><legacyUnhandledExceptionPolicy enabled=\"1\" /></runtime></configuration>");
         string output;
-        Run("mono", exe, "\n", out output, folder);
+        Run("mono", exe, "\n", out output, ProgramFolder);
         return output;
     }
 
