@@ -137,16 +137,18 @@ public class AutoADTests : IDisposable
     }
 
     [Fact]
-    public void ExcludedComputersAndUsersAreNotMoved()
+    public void ExcludedComputersAndUsersAndServersAreNotMoved()
     {
         TestDC.Ldif(Computer("PC1", "dNSHostName: localhost\ndescription: bob logged in on 17/12/2026 09:30 at 10.2.0.7 (ok)", "OU=Excluded," + OU) +
-            "dn: CN=bob,OU=Excluded," + OU + "\nobjectClass: user\nsAMAccountName: bob\n");
+            "dn: CN=bob,OU=Excluded," + OU + "\nobjectClass: user\nsAMAccountName: bob\n\n" +
+            Computer("SRV1", "dNSHostName: localhost").Replace("Windows 11 Pro", "Windows Server 2022"));
         string output = Run("createOUs", "moveComputers", "moveUsers");
 
         Assert.Contains("Computer PC1 was not moved. Not allowed", output);
         Assert.Contains("User bob was not moved. Not allowed", output);
         Assert.Equal("CN=PC1,OU=Excluded," + OU, TestDC.Value("PC1", "distinguishedName"));
         Assert.Equal("CN=bob,OU=Excluded," + OU, TestDC.Value("bob", "distinguishedName"));
+        Assert.Equal("CN=SRV1," + OU, TestDC.Value("SRV1", "distinguishedName"));
     }
 
     [Fact]
