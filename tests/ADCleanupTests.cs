@@ -61,7 +61,8 @@ public class ADCleanupTests : IDisposable
     public void DormantUserIsDisabledStampedAndMovedWithItsPrivilegedAccount()
     {
         // the privileged account's password never expires, so only its user's cleanup disables it
-        TestDC.Ldif(User("jdoe", "userAccountControl: 544\ndescription: Jane Doe\nlastLogonTimestamp: 130000000000000000") + User("adm-jdoe", "userAccountControl: 66080"));
+        TestDC.Ldif(User("jdoe", "userAccountControl: 544\ndescription: Jane Doe\nlastLogonTimestamp: 130000000000000000") + User("adm-jdoe", "userAccountControl: 66080") +
+            User("ann") + User("adm-anne", "userAccountControl: 66080"));
         settings["userPrivilegedCleanup"] = "true";
         string output = Execute();
 
@@ -74,6 +75,8 @@ public class ADCleanupTests : IDisposable
             Assert.Equal("CN=" + name + "," + DisabledOU, TestDC.Value(name, "distinguishedName"));
             Assert.Contains("Disabled user 'CN=" + name + "," + OU + "'", output);
         }
+        // ann has no privileged account: another person's, whose name begins with hers, stays
+        Assert.False(TestDC.Disabled("adm-anne"));
     }
 
     [Fact]

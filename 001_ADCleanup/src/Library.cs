@@ -446,8 +446,8 @@ namespace ADCleanup
 					searcher.SearchRoot = Domain;
 					searcher.PageSize = 1000;
 					// The combined name is escaped so that characters such as '*' or '(' match
-					// literally. anr resolves the value against several naming attributes.
-					searcher.Filter = string.Format("(&(objectCategory=person)(anr={0}))", Library.EscapeLdapFilter(string.Format("{0}" + samAccountName + "{1}", Prefix, Suffix)));
+					// literally. Only the account whose sAMAccountName is that name matches.
+					searcher.Filter = string.Format("(&(objectCategory=person)(sAMAccountName={0}))", Library.EscapeLdapFilter(string.Format("{0}" + samAccountName + "{1}", Prefix, Suffix)));
 					searcher.PropertiesToLoad.Add("memberOf");
 					searcher.PropertiesToLoad.Add("distinguishedName");
 					searcher.PropertiesToLoad.Add("description");
