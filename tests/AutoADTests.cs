@@ -152,6 +152,17 @@ public class AutoADTests : IDisposable
     }
 
     [Fact]
+    public void WithNoExclusionsAComputerInDomainControllersIsNotMoved()
+    {
+        settings["ComputerExcludedDNs"] = "";
+        TestDC.Ldif("dn: OU=Domain Controllers," + OU + "\nobjectClass: organizationalUnit\n\n" + Computer("PC1", "dNSHostName: localhost", "OU=Domain Controllers," + OU));
+        string output = Run("createOUs", "moveComputers");
+
+        Assert.Contains("Computer PC1 was not moved. Not allowed", output);
+        Assert.Equal("CN=PC1,OU=Domain Controllers," + OU, TestDC.Value("PC1", "distinguishedName"));
+    }
+
+    [Fact]
     public void ASettingThatDoesNotConvertStopsTheRun()
     {
         settings["maxChanges"] = "many";

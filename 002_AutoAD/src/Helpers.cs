@@ -175,14 +175,16 @@ namespace AutoAD
         /// <returns></returns>
         public static bool AllowedToChange(string path, List<string> blackListDNs)
         {
-            // With an empty blacklist the loop never runs and true is returned. In that case the
-            // Domain Controllers and Builtin checks below are skipped as well.
+            // The two fixed names are matched with case, whatever the blacklist holds.
+            if ((path.Contains("Domain Controllers")) || (path.Contains("Builtin")))
+            {
+                return false;
+            }
             foreach (string bl in blackListDNs)
             {
                 // The blacklist is matched by suffix, ignoring case, so an entry such as
-                // "OU=Servers,DC=x" also protects every object below it. The two fixed names are
-                // matched with case.
-                if (path.ToLower().EndsWith(bl.ToLower()) || (path.Contains("Domain Controllers")) || (path.Contains("Builtin")))
+                // "OU=Servers,DC=x" also protects every object below it.
+                if (path.ToLower().EndsWith(bl.ToLower()))
                 {
                     return false;
                 }
