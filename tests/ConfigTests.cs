@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Security.Cryptography;
 using ITtelligence;
 using Xunit;
 
@@ -15,5 +16,7 @@ public class ConfigTests
         Assert.Equal(new List<string> { "OU=One,DC=corp,DC=example", "OU=Two,DC=corp,DC=example" }, Config.GetMultiValue("aList"));
         Assert.Empty(Config.GetMultiValue("missing"));
         Assert.Equal("Passw0rd.Test1", Config.GetValue("aPassword", "", Config.ConfigValueType.String, "PLACEHOLDER_ENCRYPTION_KEY"));
+        // a value that was not encrypted is no password
+        Assert.Throws<CryptographicException>(() => Config.GetValue("anInt", "", Config.ConfigValueType.String, "PLACEHOLDER_ENCRYPTION_KEY"));
     }
 }

@@ -26,7 +26,7 @@ public class Encryption641
         }
         catch (Exception e)
         {
-            return e.Message.Replace(Environment.NewLine, "");
+            throw new CryptographicException(e.Message.Replace(Environment.NewLine, ""), e);
         }
     }
     public string Encrypt(string stringToEncrypt, string sEncryptionKey)
@@ -44,7 +44,7 @@ public class Encryption641
         }
         catch (Exception e)
         {
-            return e.Message.Replace(Environment.NewLine, "");
+            throw new CryptographicException(e.Message.Replace(Environment.NewLine, ""), e);
         }
     }
 }
