@@ -241,10 +241,10 @@ namespace ADCleanup
 												this.ShowMessage("Deleted user '" + privilegedUserDN + "'");
 											}
 										}
-										else if (this.verbose)
-										{
-											this.ShowMessage("[NOT REAL] Deleted user '" + distinguishedName + "'");
-										}
+									}
+									else if (this.verbose)
+									{
+										this.ShowMessage("[NOT REAL] Deleted user '" + distinguishedName + "'");
 									}
 								}
 							}
@@ -253,6 +253,7 @@ namespace ADCleanup
 								// Skip
 							}
 						}
+						searchResultCollection.Dispose();
 					}
 				}
 				catch {
@@ -369,10 +370,10 @@ namespace ADCleanup
 											deleted++;
 											this.ShowMessage("Deleted computer '" + distinguishedName + "'");
 										}
-										else if (this.verbose)
-										{
-											this.ShowMessage("[NOT REAL] Deleted computer '" + distinguishedName + "'");
-										}
+									}
+									else if (this.verbose)
+									{
+										this.ShowMessage("[NOT REAL] Deleted computer '" + distinguishedName + "'");
 									}
 								}
 							}
@@ -381,6 +382,7 @@ namespace ADCleanup
 								// Skip
 							}
 						}
+						searchResultCollection.Dispose();
 					}
 				}
 				catch {
