@@ -430,9 +430,8 @@ namespace AutoAD
                             // line.
                             if (computerIP.Trim().Length > 0)
                             {
-                                // Every subnet is checked. A computer that matches several subnets
-                                // can be moved once for each match, and each move counts toward
-                                // the limit.
+                                // The first subnet of the map that holds the address decides
+                                // the OU, so a computer is moved once at most.
                                 foreach (KeyValuePair<string, string> subnetcomp in subnetCompList)
                                 {
                                     // get the subnet and subnet mask
@@ -488,6 +487,7 @@ namespace AutoAD
                                                 LogAndDisplayActionResult("Move Computer", message);
                                             }
                                         }
+                                        break;
                                     }
                                 }
                             }
