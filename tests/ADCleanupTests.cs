@@ -37,7 +37,7 @@ public class ADCleanupTests : IDisposable
         return "|Disabled on " + DateTime.Now.AddDays(-30).ToShortDateString() + ". Will be deleted on " + DateTime.Now.AddDays(deleteInDays).ToShortDateString();
     }
 
-    /// <summary>The settings of 003_ADCleanup/App.config, with everything dormant and room for changes</summary>
+    /// <summary>The settings of ADCleanup/App.config, with everything dormant and room for changes</summary>
     readonly Dictionary<string, string> settings = new Dictionary<string, string>
     {
         { "domainFQDN", "localhost/" + TestDC.Domain }, { "domainUserName", "CORP\\Administrator" },
