@@ -146,7 +146,7 @@ namespace AutoAD
         public static Dictionary<string, string> GetSubnetsForComputers(List<string> SubnetEntries)
         {
             // create a dictionary to store subnet info
-            Dictionary<string, string> SubnetAndSiteList = new Dictionary<string, string>();
+            Dictionary<string, string> SubnetAndOUList = new Dictionary<string, string>();
             // loop the entries
             foreach (string SubnetEntry in SubnetEntries)
             {
@@ -157,14 +157,14 @@ namespace AutoAD
                 {
                     // On a duplicate subnet the first line's unit wins, which matches the
                     // first-wins rule in GetSubnetsWithSites.
-                    if (!(SubnetAndSiteList.ContainsKey(SubnetData[0])))
+                    if (!(SubnetAndOUList.ContainsKey(SubnetData[0])))
                     {
-                        SubnetAndSiteList.Add(SubnetData[0], SubnetData[2]);
+                        SubnetAndOUList.Add(SubnetData[0], SubnetData[2]);
                     }
                 }
             }
             // return the subnets
-            return SubnetAndSiteList;
+            return SubnetAndOUList;
         }
 
         /// <summary>
@@ -180,11 +180,11 @@ namespace AutoAD
             {
                 return false;
             }
-            foreach (string bl in blackListDNs)
+            foreach (string blackListDN in blackListDNs)
             {
                 // The blacklist is matched by suffix, ignoring case, so an entry such as
                 // "OU=Servers,DC=x" also protects every object below it.
-                if (path.ToLower().EndsWith(bl.ToLower()))
+                if (path.ToLower().EndsWith(blackListDN.ToLower()))
                 {
                     return false;
                 }
@@ -197,14 +197,14 @@ namespace AutoAD
         /// </summary>
         /// <param name="Computers"></param>
         /// <returns></returns>
-        public static Dictionary<string,string> GetUserSites(Dictionary<string,string> Computers)
+        public static Dictionary<string,string> GetUserLoginIPs(Dictionary<string,string> Computers)
         {
             // list of last logins to keep track of what the most recent is
-            Dictionary<string, DateTime> Users_LastSeen_ = new Dictionary<string,DateTime>();
+            Dictionary<string, DateTime> LastLogins = new Dictionary<string,DateTime>();
             // list of users and the IP of their latest login
-            Dictionary<string, string> Users_ = new Dictionary<string,string>();
+            Dictionary<string, string> LoginIPs = new Dictionary<string,string>();
             // loop all the computers
-            foreach (KeyValuePair<string,string> c in Computers)
+            foreach (KeyValuePair<string,string> computer in Computers)
             {
                 // Any entry that cannot be parsed, for example one with fewer than four fields or
                 // a field 3 shorter than five characters, is skipped. One bad computer does not
@@ -212,54 +212,54 @@ namespace AutoAD
                 try
                 {
                     // parse the computer info
-                    string[] cIn = c.Value.Split('|');
+                    string[] computerInfo = computer.Value.Split('|');
                     // Field 3 is read as "<user> logged in on <date> at <ip>" plus five trailing
                     // characters that are cut off.
-                    string ccN = cIn[3];
-                    ccN = ccN.Substring(0, ccN.Length - 5).Replace(" logged in on ", "|").Replace(" at ", "|");
-                    string[] Usernow = ccN.Split('|');
+                    string login = computerInfo[3];
+                    login = login.Substring(0, login.Length - 5).Replace(" logged in on ", "|").Replace(" at ", "|");
+                    string[] loginParts = login.Split('|');
                     // Exactly three parts are required. A user name or IP that holds " at " or '|'
                     // makes the entry be skipped.
-                    if (Usernow.GetUpperBound(0) == 2)
+                    if (loginParts.GetUpperBound(0) == 2)
                     {
-                        string username = Usernow[0];
+                        string username = loginParts[0];
                         DateTime lastlogin = DateTime.MinValue;
                         try
                         {
                             // Day-first with slashes is tried first, then with dashes. A date that
                             // fits neither stays at MinValue, so any dated login from another
                             // computer replaces it.
-                            lastlogin = DateTime.ParseExact(Usernow[1], "dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture);
+                            lastlogin = DateTime.ParseExact(loginParts[1], "dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture);
                         }
                         catch
                         {
                             try
                             {
-                                lastlogin = DateTime.ParseExact(Usernow[1], "dd-MM-yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture);
+                                lastlogin = DateTime.ParseExact(loginParts[1], "dd-MM-yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture);
                             }
                             catch
                             {
                                 lastlogin = DateTime.MinValue;
                             }
                         }
-                        string loginIP = Usernow[2];
+                        string loginIP = loginParts[2];
                         // store the data
-                        if (Users_LastSeen_.ContainsKey(username))
+                        if (LastLogins.ContainsKey(username))
                         {
                             // Only a strictly later login replaces the stored one. On equal times
                             // the first computer enumerated keeps the user.
-                            if (lastlogin > Users_LastSeen_[username])
+                            if (lastlogin > LastLogins[username])
                             {
-                                Users_LastSeen_[username] = lastlogin;
+                                LastLogins[username] = lastlogin;
                                 // The value is the login IP. The caller looks up the site whose
                                 // subnet holds it.
-                                Users_[username] = loginIP;
+                                LoginIPs[username] = loginIP;
                             }
                         }
                         else
                         {
-                            Users_LastSeen_[username] = lastlogin;
-                            Users_[username] = loginIP;
+                            LastLogins[username] = lastlogin;
+                            LoginIPs[username] = loginIP;
                         }
                     }
                 }
@@ -269,7 +269,7 @@ namespace AutoAD
                 }
             }
             // return a <username, login IP> list
-            return Users_;
+            return LoginIPs;
         }
     }
 }

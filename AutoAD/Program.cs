@@ -47,7 +47,7 @@ namespace AutoAD
                 // start vars
                 bool executed = false; // indicates whether the action was performed
                 int verboseLevel = 0; // the verbose level currently set
-                int verboseTemp = 0; // the verbose level based on the message
+                int messageVerboseLevel = 0; // the verbose level based on the message
                 string message = ""; // contains the messages in the onevent
 
                 bool handleComputers = false;
@@ -75,14 +75,14 @@ namespace AutoAD
                 // set up the data collections
                 Dictionary<string, string> computerList = new Dictionary<string, string>(); // list of all the computers
                 Dictionary<string, string> subnetCompList = new Dictionary<string, string>(); // list of all computer subnets
-                Dictionary<string, string> Users_Sites = new Dictionary<string, string>(); // <username, site> list for users
-                Dictionary<string, string> Sites_Locations = new Dictionary<string, string>(); // <site, location> list for user locations
+                Dictionary<string, string> userLoginIPs = new Dictionary<string, string>(); // <username, login IP> list for users
+                Dictionary<string, string> siteUserLocations = new Dictionary<string, string>(); // <site, location> list for user locations
                 Dictionary<string, string> OUs = new Dictionary<string, string>(); // ou list
                 Dictionary<string, string> subnetSiteList = new Dictionary<string, string>(); // list of subnets and sites
                 List<string> siteList = new List<string>(); // list of sites
                 List<string> subnetConfig = new List<string>(); // list of subnets
-                List<string> UEIC = new List<string>(); // user excluded containers
-                List<string> CEIC = new List<string>(); // computer excluded containers
+                List<string> userExcludedDNs = new List<string>(); // user excluded containers
+                List<string> computerExcludedDNs = new List<string>(); // computer excluded containers
 
                 // load the config values
                 try
@@ -92,8 +92,8 @@ namespace AutoAD
                     // If any setting fails to load, the whole run stops before anything is read
                     // from or written to the directory.
                     subnetConfig = Config.GetMultiValue("NetworkSubnets");
-                    UEIC = Config.GetMultiValue("UserExcludedDNs");
-                    CEIC = Config.GetMultiValue("ComputerExcludedDNs");
+                    userExcludedDNs = Config.GetMultiValue("UserExcludedDNs");
+                    computerExcludedDNs = Config.GetMultiValue("ComputerExcludedDNs");
                     handleComputers = (bool)Config.GetValue("moveComputers", false, Config.ConfigValueType.Bool);
                     handleUsers = (bool)Config.GetValue("moveUsers", false, Config.ConfigValueType.Bool);
                     handleSitesAndSubnets = (bool)Config.GetValue("createSitesAndSubnets", false, Config.ConfigValueType.Bool);
@@ -150,7 +150,7 @@ namespace AutoAD
                     try
                     {
                         LogAndDisplayActionResult("Sites with User Locations", "Loading");
-                        Sites_Locations = Helpers.GetSiteUserLocations(subnetConfig);
+                        siteUserLocations = Helpers.GetSiteUserLocations(subnetConfig);
                         LogAndDisplayActionResult("Sites with User Locations", "Loaded");
                     }
                     catch
@@ -188,7 +188,7 @@ namespace AutoAD
                             // with a limit message at verbose level 0.
                             if (changesMade < maxChanges)
                             {
-                                executed = ITtelligence.ActiveDirectory.CreateOU(domainInfo, forReal, ou.Value, out message, out verboseTemp);
+                                executed = ITtelligence.ActiveDirectory.CreateOU(domainInfo, forReal, ou.Value, out message, out messageVerboseLevel);
                                 // The counter goes up only when the call reports that it executed.
                                 // Whether a dry run counts depends on what CreateOU returns.
                                 if (executed)
@@ -200,11 +200,11 @@ namespace AutoAD
                             {
                                 executed = false;
                                 message = "Organizational Unit " + ou.Value + " was not created. MaxChanges limit reached";
-                                verboseTemp = 0;
+                                messageVerboseLevel = 0;
                             }
                             // A message is shown when the configured level is at least the level
                             // the action reported. Level-0 messages always show.
-                            if (verboseLevel >= verboseTemp)
+                            if (verboseLevel >= messageVerboseLevel)
                             {
                                 LogAndDisplayActionResult("Create OU", message);
                             }
@@ -254,7 +254,7 @@ namespace AutoAD
                             {
                                 // Sites are created before subnets so each subnet's site exists
                                 // when the subnet is linked to it.
-                                executed = ITtelligence.ActiveDirectory.CreateSite(domainInfo, forReal, siteName, out message, out verboseTemp);
+                                executed = ITtelligence.ActiveDirectory.CreateSite(domainInfo, forReal, siteName, out message, out messageVerboseLevel);
                                 if (executed)
                                 {
                                     changesMade++;
@@ -264,9 +264,9 @@ namespace AutoAD
                             {
                                 executed = false;
                                 message = "Site " + siteName + " was not created. MaxChanges limit reached";
-                                verboseTemp = 0;
+                                messageVerboseLevel = 0;
                             }
-                            if (verboseLevel >= verboseTemp)
+                            if (verboseLevel >= messageVerboseLevel)
                             {
                                 LogAndDisplayActionResult("Create Site", message);
                             }
@@ -286,7 +286,7 @@ namespace AutoAD
                             {
                                 // The arguments are the site (Value) and then the subnet (Key).
                                 // This is the reverse of the dictionary's order.
-                                executed = ITtelligence.ActiveDirectory.CreateSubnet(domainInfo, forReal, subnet.Value, subnet.Key, out message, out verboseTemp);
+                                executed = ITtelligence.ActiveDirectory.CreateSubnet(domainInfo, forReal, subnet.Value, subnet.Key, out message, out messageVerboseLevel);
                                 if (executed)
                                 {
                                     changesMade++;
@@ -296,9 +296,9 @@ namespace AutoAD
                             {
                                 executed = false;
                                 message = "Subnet " + subnet.Key + " in site " + subnet.Value + " was not created. MaxChanges limit reached";
-                                verboseTemp = 0;
+                                messageVerboseLevel = 0;
                             }
-                            if (verboseLevel >= verboseTemp)
+                            if (verboseLevel >= messageVerboseLevel)
                             {
                                 LogAndDisplayActionResult("Create Subnet", message);
                             }
@@ -330,8 +330,8 @@ namespace AutoAD
                     {
                         LogAndDisplayActionResult("Users with Sites", "Loading");
                         // A computer whose entries cannot be parsed is skipped inside
-                        // GetUserSites, so this step fails only on an unexpected error.
-                        Users_Sites = Helpers.GetUserSites(computerList);
+                        // GetUserLoginIPs, so this step fails only on an unexpected error.
+                        userLoginIPs = Helpers.GetUserLoginIPs(computerList);
                         LogAndDisplayActionResult("Users with Sites", "Loaded");
                     }
                     catch
@@ -346,33 +346,33 @@ namespace AutoAD
                     if (handleUsers)
                     {
                         LogAndDisplayActionResult("Users", "Moving");
-                        foreach (KeyValuePair<string,string> u in Users_Sites)
+                        foreach (KeyValuePair<string,string> user in userLoginIPs)
                         {
                             // find the site whose subnet holds the login IP
                             string site = "";
                             foreach (KeyValuePair<string, string> subnetSite in subnetSiteList)
                             {
-                                if (site == "" && ITtelligence.Networks.IsIPAddressInSubnet(u.Value, subnetSite.Key.Split('/')[0], subnetSite.Key.Split('/')[1]))
+                                if (site == "" && ITtelligence.Networks.IsIPAddressInSubnet(user.Value, subnetSite.Key.Split('/')[0], subnetSite.Key.Split('/')[1]))
                                 {
                                     site = subnetSite.Value;
                                 }
                             }
                             // check the location
-                            if (Sites_Locations.ContainsKey(site))
+                            if (siteUserLocations.ContainsKey(site))
                             {
                                 // move the user
                                 if (changesMade < maxChanges)
                                 {
                                     // check if the user is allowed to be changed
                                     // get the userdn
-                                    string userdn = ITtelligence.ActiveDirectory.GetObjectDn(u.Key, domainInfo);
+                                    string userdn = ITtelligence.ActiveDirectory.GetObjectDn(user.Key, domainInfo);
                                     // If the user's DN falls in an excluded container, the user is
                                     // not moved but the attempt is still logged.
-                                    if (Helpers.AllowedToChange(userdn, UEIC))
+                                    if (Helpers.AllowedToChange(userdn, userExcludedDNs))
                                     {
                                         // The target is the user location that the first map line
                                         // gave for this site.
-                                        executed = ITtelligence.ActiveDirectory.MoveUser(domainInfo, forReal, u.Key, Sites_Locations[site], out message, out verboseTemp);
+                                        executed = ITtelligence.ActiveDirectory.MoveUser(domainInfo, forReal, user.Key, siteUserLocations[site], out message, out messageVerboseLevel);
                                         if (executed)
                                         {
                                             changesMade++;
@@ -381,18 +381,18 @@ namespace AutoAD
                                     else
                                     {
                                         executed = false;
-                                        message = "User " + u.Key + " was not moved. Not allowed\t" + userdn + "\t" + Sites_Locations[site];
-                                        verboseTemp = 0;
+                                        message = "User " + user.Key + " was not moved. Not allowed\t" + userdn + "\t" + siteUserLocations[site];
+                                        messageVerboseLevel = 0;
                                     }
                                 }
                                 else
                                 {
                                     executed = false;
-                                    message = "User " + u.Key + " was not created. MaxChanges limit reached";
-                                    verboseTemp = 0;
+                                    message = "User " + user.Key + " was not created. MaxChanges limit reached";
+                                    messageVerboseLevel = 0;
                                 }
                                 // display it
-                                if (verboseLevel >= verboseTemp)
+                                if (verboseLevel >= messageVerboseLevel)
                                 {
                                     LogAndDisplayActionResult("Move User", message);
                                 }
@@ -411,12 +411,10 @@ namespace AutoAD
                         {
                             // get the computer hostname
                             string computerName = computer.Key;
-                            // Computer values are '|'-separated: DNS name, current OU, a third
-                            // field, and the login text.
+                            // Computer values are '|'-separated: DNS name, current OU, own DN,
+                            // and the login text.
                             string[] computerInfo = computer.Value.Split('|');
                             string computerDNSName = computerInfo[0];
-
-                            string loginIP = computerInfo[3];
 
                             // get the ip address of the computer
                             if (computerDNSName == "")
@@ -443,9 +441,7 @@ namespace AutoAD
                                     if (ITtelligence.Networks.IsIPAddressInSubnet(computerIP, subnet, subnetMask))
                                     {
                                         // move the computer
-                                        string computerN = computer.Key;
-                                        string computerOU = computer.Value.Split('|')[1];
-                                        string computerExcludedCheck = computer.Value.Split('|')[2];
+                                        string computerOU = computerInfo[1];
                                         
                                         string correctOU = subnetcomp.Value;
                                         // Plain text comparison: the computer is moved only when
@@ -459,9 +455,9 @@ namespace AutoAD
                                                 // The current OU is checked against the computer
                                                 // exclusions, so computers in Domain Controllers or
                                                 // Builtin are never moved.
-                                                if (Helpers.AllowedToChange(computerOU, CEIC))
+                                                if (Helpers.AllowedToChange(computerOU, computerExcludedDNs))
                                                 {
-                                                    executed = ITtelligence.ActiveDirectory.MoveComputer(domainInfo, forReal, computerN, correctOU, out message, out verboseTemp);
+                                                    executed = ITtelligence.ActiveDirectory.MoveComputer(domainInfo, forReal, computerName, correctOU, out message, out messageVerboseLevel);
                                                     if (executed)
                                                     {
                                                         changesMade++;
@@ -470,19 +466,19 @@ namespace AutoAD
                                                 else
                                                 {
                                                     executed = false;
-                                                    message = "Computer " + computerN + " was not moved. Not allowed\t" + computerOU + "\t" + correctOU;
-                                                    verboseTemp = 0;
+                                                    message = "Computer " + computerName + " was not moved. Not allowed\t" + computerOU + "\t" + correctOU;
+                                                    messageVerboseLevel = 0;
                                                 }
                                                 
                                             }
                                             else
                                             {
                                                 executed = false;
-                                                message = "Computer " + computerN + " was not created. MaxChanges limit reached";
-                                                verboseTemp = 0;
+                                                message = "Computer " + computerName + " was not created. MaxChanges limit reached";
+                                                messageVerboseLevel = 0;
                                             }
                                             
-                                            if (verboseLevel >= verboseTemp)
+                                            if (verboseLevel >= messageVerboseLevel)
                                             {
                                                 LogAndDisplayActionResult("Move Computer", message);
                                             }
