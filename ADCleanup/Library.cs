@@ -123,15 +123,14 @@ namespace ADCleanup
 								
 								// Get Metadata
 								DirectoryEntry userEntry = searchResult.GetDirectoryEntry();
-								Metadata metadata = new Metadata();
+								Metadata metadata;
 								this.GetMetadata(userEntry, out metadata);
 								
 								// Disable
 								if (metadata == null)
 								{
 									// Is Password Never Expires Excluded
-									Int32 userFlags = (Int32)Library.ADS_UF_DONT_EXPIRE_PASSWD;
-									if (this.userExcludePasswordNeverExpire && Convert.ToBoolean(userAccountControl & userFlags))
+									if (this.userExcludePasswordNeverExpire && Convert.ToBoolean(userAccountControl & (Int32)Library.ADS_UF_DONT_EXPIRE_PASSWD))
 									{
 										continue;
 									}
@@ -307,7 +306,7 @@ namespace ADCleanup
 								
 								// Get Metadata
 								DirectoryEntry computerEntry = searchResult.GetDirectoryEntry();
-								Metadata metadata = new Metadata();
+								Metadata metadata;
 								this.GetMetadata(computerEntry, out metadata);
 								
 								// Disable
@@ -399,12 +398,12 @@ namespace ADCleanup
 		/// with an entry, so one OU entry covers everything below it. A group matches only when a
 		/// memberOf value equals an entry exactly.
 		/// </summary>
-		private Boolean Excluded(DirectoryEntry DirectoryEntry, List<String> ExcludedDNs)
+		private Boolean Excluded(DirectoryEntry UserOrComputer, List<String> ExcludedDNs)
 		{
 			String distinguishedName = "";
-			if (!String.IsNullOrEmpty(DirectoryEntry.Properties["distinguishedName"][0].ToString()))
+			if (!String.IsNullOrEmpty(UserOrComputer.Properties["distinguishedName"][0].ToString()))
 			{
-				distinguishedName = DirectoryEntry.Properties["distinguishedName"][0].ToString();
+				distinguishedName = UserOrComputer.Properties["distinguishedName"][0].ToString();
 			}
 			
 			foreach (String excludedDN in ExcludedDNs)
@@ -416,7 +415,7 @@ namespace ADCleanup
 				}
 			}
 			
-			PropertyValueCollection memberOf = DirectoryEntry.Properties["memberOf"];
+			PropertyValueCollection memberOf = UserOrComputer.Properties["memberOf"];
 			foreach (String memberOfDN in memberOf)
 			{
 				foreach (String excludedDN in ExcludedDNs)
@@ -527,7 +526,7 @@ namespace ADCleanup
 						{
 							// The value counts 100-nanosecond ticks from 1601-01-01, which is the
 							// same unit as .NET DateTime ticks.
-							accountExpires = new DateTime(1601, 1, 1).AddTicks(Convert.ToInt64(User.Properties["accountExpires"][0]));
+							accountExpires = new DateTime(1601, 1, 1).AddTicks(value);
 							if (accountExpires < DateTime.Now)
 							{
 								return true;
@@ -693,14 +692,14 @@ namespace ADCleanup
 		/// after the first '|' is parsed. A missing '|' or an unparsable date gives null, which the
 		/// caller reads as "not yet disabled".
 		/// </summary>
-		private Boolean GetMetadata(DirectoryEntry User, out Metadata metadata)
+		private Boolean GetMetadata(DirectoryEntry UserOrComputer, out Metadata metadata)
 		{
 			try
 			{
 				String description = "";
-				if(User.Properties.Contains("description"))
+				if(UserOrComputer.Properties.Contains("description"))
 				{
-					description = User.Properties["description"][0].ToString();
+					description = UserOrComputer.Properties["description"][0].ToString();
 					if (description.IndexOf('|') > -1)
 					{
 						String data = description.Split('|')[1];
@@ -724,14 +723,14 @@ namespace ADCleanup
 			return false;
 		}
 		
-		private Boolean SetMetadata(DirectoryEntry User, Metadata metadata)
+		private Boolean SetMetadata(DirectoryEntry UserOrComputer, Metadata metadata)
 		{
 			try
 			{
 				String description = "";
-				if(User.Properties.Contains("description"))
+				if(UserOrComputer.Properties.Contains("description"))
 				{
-					description = User.Properties["description"][0].ToString();
+					description = UserOrComputer.Properties["description"][0].ToString();
 					if (description.IndexOf('|') > -1)
 					{
 						// Text from the first '|' onward is dropped, so stamping again replaces
@@ -742,8 +741,8 @@ namespace ADCleanup
 
 				// ToShortDateString keeps only the date. A DeleteOn parsed back from it is
 				// midnight of that day, so deletion becomes possible from the start of that day.
-				User.Properties["description"].Value = description + "|Disabled on " + metadata.DisabledOn.ToShortDateString() + ". Will be deleted on " + metadata.DeleteOn.ToShortDateString();
-				User.CommitChanges();
+				UserOrComputer.Properties["description"].Value = description + "|Disabled on " + metadata.DisabledOn.ToShortDateString() + ". Will be deleted on " + metadata.DeleteOn.ToShortDateString();
+				UserOrComputer.CommitChanges();
 				
 				return true;
 			}
