@@ -21,8 +21,7 @@ public class Encryption641
             CryptoStream cs = new CryptoStream(ms, des.CreateDecryptor(key, IV), CryptoStreamMode.Write);
             cs.Write(inputByteArray, 0, inputByteArray.Length);
             cs.FlushFinalBlock();
-            Encoding encoding = Encoding.UTF8;
-            return encoding.GetString(ms.ToArray());
+            return Encoding.UTF8.GetString(ms.ToArray());
         }
         catch (Exception e)
         {
